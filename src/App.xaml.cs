@@ -19,6 +19,12 @@ namespace PowerPulseWin
             if (string.IsNullOrEmpty(lang))
                 lang = "en";
             LocaleHelper.ApplyLocale(lang);
+
+            if (CrashReporter.HasPendingCrash())
+            {
+                MessageBox.Show(CrashReporter.GetPendingCrashReport(), Constants.AppName);
+                CrashReporter.ClearPendingCrash();
+            }
         }
     }
 }

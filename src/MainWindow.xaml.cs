@@ -69,7 +69,7 @@ namespace PowerPulseWin
         private void UpdateToolbarForView(UserControl view)
         {
             // "Projeleri gör" only relevant for 3D Graphics view
-            btnProjects.Visibility = view is Graphics3DView
+            btnProjects.Visibility = view is TerminalView
                 ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -118,7 +118,6 @@ namespace PowerPulseWin
             string mode = _currentView switch
             {
                 MagneticLiveView        => "magneticlive",
-                Graphics3DView          => "3dgraphics",
                 BandSpectrumView        => "bandspectrum",
                 FrqOhmTerraView         => "frqohmterra",
                 FFT3DView               => "fft3d",

@@ -42,7 +42,7 @@ namespace PowerPulseWin.Views
         /// </summary>
         private void Btn3DGraphics_Click(object sender, RoutedEventArgs e)
         {
-            Navigate(new Graphics3DView());
+            Navigate(new TerminalView());
         }
 
         private void BtnBandSpectrum_Click(object sender, RoutedEventArgs e)

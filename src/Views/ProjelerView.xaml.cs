@@ -62,9 +62,9 @@ namespace PowerPulseWin.Views
                 AppSettings.Set("varsayilanProje", idStr);
                 UserControl view;
                 if (_returnMode == "3dgraphics")
-                    view = new Graphics3DView();
+                    view = new TerminalView();
                 else
-                    view = new Graphics3DView();
+                    view = new TerminalView();
 
                 MainWindow.Instance?.NavigateTo(view, false);
             }

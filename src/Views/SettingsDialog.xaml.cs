@@ -134,7 +134,7 @@ public partial class SettingsDialog : Window
     private void BtnAbout_Click(object sender, RoutedEventArgs e)
     {
         // Show the About view in the main window and close this dialog.
-        MainWindow.Instance?.NavigateTo(new AboutView(), replaceHistory: true);
+        MainWindow.Instance?.NavigateTo(new AboutView(), addToStack: false);
         // Setting DialogResult closes a dialog opened with ShowDialog.
         DialogResult = true;
     }
