@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using Microsoft.Web.WebView2.Core;
 using PowerPulseWin.Helpers;
 
 namespace PowerPulseWin.Views
@@ -29,30 +27,10 @@ namespace PowerPulseWin.Views
             Loaded += async (_, _) =>
             {
                 var btTask = _link.ConnectAsync();
-                try { await InitWebView(); } catch { /* WebView init must not block BT */ }
+                try { await TerminalView.InitWebView(webView, () => { _chartReady = true; Dispatcher.Invoke(RenderChart); }); } catch { /* WebView init must not block BT */ }
                 await btTask;
             };
             Unloaded += (_, _) => Dispose();
-        }
-
-        private async Task InitWebView()
-        {
-            var env = await CoreWebView2Environment.CreateAsync();
-            await webView.EnsureCoreWebView2Async(env);
-            webView.CoreWebView2.Settings.IsScriptEnabled = true;
-
-            string assetPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "graphics3d.html");
-            if (File.Exists(assetPath))
-            {
-                webView.CoreWebView2.SetVirtualHostNameToFolderMapping("assets.local", Path.GetDirectoryName(assetPath)!, CoreWebView2HostResourceAccessKind.Allow);
-                webView.CoreWebView2.Navigate("https://assets.local/graphics3d.html");
-            }
-            else
-            {
-                webView.CoreWebView2.NavigateToString("<html><body style='color:white;background:#080B14'>Chart asset not found</body></html>");
-            }
-
-            webView.CoreWebView2.NavigationCompleted += (_, _) => { _chartReady = true; Dispatcher.Invoke(RenderChart); };
         }
 
         private void OnPacket(ParsedPacket pkt)

@@ -61,7 +61,9 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
         // Bluetooth is started before the WebView is awaited, so the two set up at the same time.
         // A WebView failure is swallowed so the Bluetooth task is still awaited.
         var btTask = ConnectBluetooth();
-        try { await InitWebView(); } catch { /* WebView init must not block BT */ }
+        // Every finished navigation marks the chart ready and redraws it. Before that, RenderChart
+        // and ApplyZScale return without effect.
+        try { await InitWebView(webView, () => { _chartReady = true; Dispatcher.Invoke(RenderChart); }); } catch { /* WebView init must not block BT */ }
         await btTask;
     }
 
@@ -84,7 +86,8 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
         }
     }
 
-    private async Task InitWebView()
+    /// <summary>Loads Assets/graphics3d.html into a chart WebView (FFT3DView's too).</summary>
+    internal static async Task InitWebView(Microsoft.Web.WebView2.Wpf.WebView2 webView, Action onNavigated)
     {
         var env = await CoreWebView2Environment.CreateAsync();
         await webView.EnsureCoreWebView2Async(env);
@@ -103,9 +106,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
             webView.CoreWebView2.NavigateToString("<html><body style='color:white;background:#080B14'>Chart asset not found</body></html>");
         }
 
-        // Every finished navigation marks the chart ready and redraws it. Before that, RenderChart
-        // and ApplyZScale return without effect.
-        webView.CoreWebView2.NavigationCompleted += (_, _) => { _chartReady = true; Dispatcher.Invoke(RenderChart); };
+        webView.CoreWebView2.NavigationCompleted += (_, _) => onNavigated();
     }
 
     private void LoadData()
