@@ -78,6 +78,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
         chkCellNumbers.IsChecked = _showCellNumbers;
         chkGridLines.IsChecked = _showGridLines;
         txtZeroValue.Text = _varsayilanSinyal.ToString();
+        txtThresholdValue.Text = _balance.ToString();
         if (_proje != null)
         {
             txtProjeAdi.Text = _proje.Adi;
