@@ -88,16 +88,22 @@ public partial class BluetoothSerialService : IDisposable
 
                     _stream    = _client.GetStream();
                     _connected = true;
+                    // A Disconnect while this attempt was connecting closes the new link too.
+                    if (_cts.IsCancellationRequested) { Disconnect(); return; }
 
                     // The check and the enqueue share the lock with Attach, so an event cannot
-                    // slip between a replay and the listener being set.
+                    // slip between a replay and the listener being set. The listener is called
+                    // after the lock is released, so a UI thread waiting in Attach or Detach
+                    // cannot deadlock with the dispatcher call.
+                    ISerialListener? listener;
                     lock (_lock)
                     {
-                        if (_listener is not null)
-                            Application.Current.Dispatcher.Invoke(() => _listener.OnSerialConnect());
-                        else
+                        listener = _listener;
+                        if (listener is null)
                             _queue.Enqueue(new QueueItem(QueueType.Connect));
                     }
+                    if (listener is not null)
+                        Application.Current.Dispatcher.Invoke(() => listener.OnSerialConnect());
                     // Returning here skips the error report below, which runs only after all three
                     // attempts fail.
                     return; // Started successfully
@@ -115,13 +121,15 @@ public partial class BluetoothSerialService : IDisposable
 
             // All 3 attempts failed — report only the last error.
             _connected = false;
+            ISerialListener? errorListener;
             lock (_lock)
             {
-                if (_listener is not null)
-                    Application.Current.Dispatcher.Invoke(() => _listener.OnSerialConnectError(lastError!));
-                else
+                errorListener = _listener;
+                if (errorListener is null)
                     _queue.Enqueue(new QueueItem(QueueType.ConnectError, null, lastError));
             }
+            if (errorListener is not null)
+                Application.Current.Dispatcher.Invoke(() => errorListener.OnSerialConnectError(lastError!));
         });
 
         // After the connection is established, launch the read loop on a separate task.
@@ -207,7 +215,7 @@ public partial class BluetoothSerialService : IDisposable
         var list = new System.Collections.Generic.List<(string Name, string Address)>();
         try
         {
-            var client  = new BluetoothClient();
+            using var client = new BluetoothClient();
             foreach (var dev in client.PairedDevices)
             {
                 string name = dev.DeviceName ?? "";

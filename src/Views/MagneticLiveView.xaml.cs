@@ -50,6 +50,9 @@ namespace PowerPulseWin.Views
 
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
+            // A view shown again restarts the chart and the connection, which its next Dispose
+            // must stop.
+            _disposed = false;
             chartLive.Start();
             await ConnectBluetooth();
         }

@@ -64,7 +64,12 @@ namespace PowerPulseWin.Views
                 if (_returnMode == "3dgraphics")
                     view = new TerminalView();
                 else
-                    view = new TerminalView();
+                {
+                    // Any other mode returns to the view that opened the list, which reads the
+                    // chosen project when it loads again.
+                    MainWindow.Instance?.GoBack();
+                    return;
+                }
 
                 MainWindow.Instance?.NavigateTo(view, false);
             }

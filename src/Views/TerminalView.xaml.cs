@@ -54,6 +54,8 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        // A view shown again opens a new connection, which its next Dispose must close.
+        _disposed = false;
         LoadData();
         LoadProjectList();
         SyncToggleStates();
@@ -729,7 +731,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
     {
         try
         {
-            ShowLoading(LocaleHelper.S("msg_please_wait"), LocaleHelper.S("msg_chart_capture_failed"));
+            ShowLoading(LocaleHelper.S("msg_please_wait"));
             byte[]? chartImage = null;
             if (webView.CoreWebView2 != null)
             {
@@ -807,7 +809,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
                 return;
             }
             string dir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            string safeName = _proje?.Adi ?? "PowerPulse";
+            string safeName = string.Join("_", (_proje?.Adi ?? "PowerPulse").Split(Path.GetInvalidFileNameChars()));
             string fn = $"{safeName}_RF3D_{DateTime.Now:yyyyMMdd_HHmmss}.csv";
             string fullPath = Path.Combine(dir, fn);
 
@@ -833,7 +835,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
     public void Dispose()
     {
         // Dispose can be reached more than once, since Unloaded can fire repeatedly. The flag
-        // makes the disconnect happen only once.
+        // makes the disconnect happen only once per load.
         if (_disposed) return;
         _disposed = true;
         _btService?.Disconnect();
