@@ -8,9 +8,9 @@ public partial class BluetoothSerialService
 {
     /// <summary>
     /// Reads the open stream until the token is cancelled. Each chunk is handed to the listener on
-    /// this reading thread, outside the lock (the views marshal to the UI themselves), or queued
-    /// while none is attached. End of stream or a read error, other than one caused by
-    /// cancelling, ends the connection and is reported the same way.
+    /// this reading thread (the views marshal to the UI themselves), or queued while none is
+    /// attached. End of stream or a read error, other than one caused by cancelling, ends the
+    /// connection and is reported the same way.
     /// </summary>
     private void ReadLoop(CancellationToken token)
     {
@@ -24,27 +24,13 @@ public partial class BluetoothSerialService
                 int count = stream.Read(buffer, 0, buffer.Length);
                 if (count <= 0) throw new EndOfStreamException();
                 var data = buffer[..count];
-                ISerialListener? listener;
-                lock (_lock)
-                {
-                    listener = _listener;
-                    if (listener is null)
-                        _queue.Enqueue(new QueueItem(QueueType.Read, data));
-                }
-                listener?.OnSerialRead(data);
+                Notify(new QueueItem(QueueType.Read, data), l => l.OnSerialRead(data));
             }
         }
         catch (Exception e) when (!token.IsCancellationRequested)
         {
             _connected = false;
-            ISerialListener? listener;
-            lock (_lock)
-            {
-                listener = _listener;
-                if (listener is null)
-                    _queue.Enqueue(new QueueItem(QueueType.IoError, null, e));
-            }
-            listener?.OnSerialIoError(e);
+            Notify(new QueueItem(QueueType.IoError, null, e), l => l.OnSerialIoError(e));
         }
     }
 }

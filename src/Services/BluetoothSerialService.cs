@@ -91,19 +91,8 @@ public partial class BluetoothSerialService : IDisposable
                     // A Disconnect while this attempt was connecting closes the new link too.
                     if (_cts.IsCancellationRequested) { Disconnect(); return; }
 
-                    // The check and the enqueue share the lock with Attach, so an event cannot
-                    // slip between a replay and the listener being set. The listener is called
-                    // after the lock is released, so a UI thread waiting in Attach or Detach
-                    // cannot deadlock with the dispatcher call.
-                    ISerialListener? listener;
-                    lock (_lock)
-                    {
-                        listener = _listener;
-                        if (listener is null)
-                            _queue.Enqueue(new QueueItem(QueueType.Connect));
-                    }
-                    if (listener is not null)
-                        Application.Current.Dispatcher.Invoke(() => listener.OnSerialConnect());
+                    Notify(new QueueItem(QueueType.Connect),
+                        l => Application.Current.Dispatcher.Invoke(l.OnSerialConnect));
                     // Returning here skips the error report below, which runs only after all three
                     // attempts fail.
                     return; // Started successfully
@@ -121,15 +110,8 @@ public partial class BluetoothSerialService : IDisposable
 
             // All 3 attempts failed — report only the last error.
             _connected = false;
-            ISerialListener? errorListener;
-            lock (_lock)
-            {
-                errorListener = _listener;
-                if (errorListener is null)
-                    _queue.Enqueue(new QueueItem(QueueType.ConnectError, null, lastError));
-            }
-            if (errorListener is not null)
-                Application.Current.Dispatcher.Invoke(() => errorListener.OnSerialConnectError(lastError!));
+            Notify(new QueueItem(QueueType.ConnectError, null, lastError),
+                l => Application.Current.Dispatcher.Invoke(() => l.OnSerialConnectError(lastError!)));
         });
 
         // After the connection is established, launch the read loop on a separate task.
@@ -196,6 +178,25 @@ public partial class BluetoothSerialService : IDisposable
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Hands an event to the listener, or queues it while none is attached. The check and the
+    /// enqueue share the lock with Attach, so an event cannot slip between a replay and the
+    /// listener being set. The listener is called after the lock is released, so a UI thread
+    /// waiting in Attach or Detach cannot deadlock with a dispatcher call.
+    /// </summary>
+    private void Notify(QueueItem item, Action<ISerialListener> deliver)
+    {
+        ISerialListener? listener;
+        lock (_lock)
+        {
+            listener = _listener;
+            if (listener is null)
+                _queue.Enqueue(item);
+        }
+        if (listener is not null)
+            deliver(listener);
     }
 
     /// <summary>Releases the listener.</summary>
