@@ -125,19 +125,19 @@ public static class AppSettings
 
     public static int VarsayilanSinyal
     {
-        get => GetInt("varsayilanSinyal", 31964);
+        get => GetInt("varsayilanSinyal", Constants.DefaultVarsayilanSinyal);
         set => Set("varsayilanSinyal", value);
     }
 
     public static int Balance
     {
-        get => GetInt("balance", 3);
+        get => GetInt("balance", Constants.DefaultBalance);
         set => Set("balance", value);
     }
 
     public static int Threshold
     {
-        get => GetInt("threshold", 1);
+        get => GetInt("threshold", Constants.DefaultThreshold);
         set => Set("threshold", value);
     }
 
@@ -146,19 +146,19 @@ public static class AppSettings
     {
         // Stored as a string; GetString also returns a stored number as raw text, so both forms
         // parse.
-        get { var s = GetString("baudRate"); return s != null && int.TryParse(s, out int v) ? v : 115200; }
+        get { var s = GetString("baudRate"); return s != null && int.TryParse(s, out int v) ? v : Constants.DefaultBaudRate; }
         set => Set("baudRate", value.ToString());
     }
 
     public static string DeviceMode
     {
-        get => GetString("deviceMode", "single") ?? "single";
+        get => GetString("deviceMode", Constants.DefaultDeviceMode) ?? Constants.DefaultDeviceMode;
         set => Set("deviceMode", value);
     }
 
     public static int DeviceCount
     {
-        get { var s = GetString("deviceCount"); return s != null && int.TryParse(s, out int v) ? v : 10; }
+        get { var s = GetString("deviceCount"); return s != null && int.TryParse(s, out int v) ? v : Constants.DefaultDeviceCount; }
         set => Set("deviceCount", value.ToString());
     }
 

@@ -73,7 +73,7 @@ public static class CrashReporter
             sb.AppendLine($"Time: {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
             sb.AppendLine($"Thread: {Thread.CurrentThread.Name ?? "unknown"}");
             sb.AppendLine($"OS: {Environment.OSVersion}");
-            sb.AppendLine("App: 2.2 (4)");
+            sb.AppendLine($"App: {Constants.AppVersion} ({Constants.VersionCode})");
             sb.AppendLine();
             sb.AppendLine("Stacktrace:");
             sb.AppendLine(ex.ToString());

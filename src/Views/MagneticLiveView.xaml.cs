@@ -33,7 +33,7 @@ namespace PowerPulseWin.Views
         {
             InitializeComponent();
 
-            _varsayilanSinyal = AppSettings.GetInt("varsayilanSinyal", 31964);
+            _varsayilanSinyal = AppSettings.VarsayilanSinyal;
             _balance = AppSettings.Balance;
             _alertThreshold = AppSettings.Threshold;
             txtBalance.Text = _alertThreshold.ToString();

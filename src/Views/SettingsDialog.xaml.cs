@@ -84,12 +84,12 @@ public partial class SettingsDialog : Window
         var idx = Array.IndexOf(Constants.BaudRates, current);
         // An unlisted stored rate falls back to 115200. If 115200 is not in the list either, the
         // index is -1 and nothing is selected.
-        cmbBaudRate.SelectedIndex = idx >= 0 ? idx : Array.IndexOf(Constants.BaudRates, 115200);
+        cmbBaudRate.SelectedIndex = idx >= 0 ? idx : Array.IndexOf(Constants.BaudRates, Constants.DefaultBaudRate);
     }
 
        private void LoadDeviceMode()
     {
-        var mode = AppSettings.GetString("deviceMode", "single");
+        var mode = AppSettings.DeviceMode;
         if (mode == "multi")
         {
             rbMulti.IsChecked = true;
@@ -102,7 +102,7 @@ public partial class SettingsDialog : Window
             rbSingle.IsChecked = true;
         }
 
-        var count = AppSettings.GetInt("deviceCount", 10);
+        var count = AppSettings.GetInt("deviceCount", Constants.DefaultDeviceCount);
         txtDeviceCount.Text = count.ToString();
     }
 

@@ -30,8 +30,8 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
     private int _aktifAdim, _aktifSira, _sinyal, _varsayilanSinyal, _aktifDeger;
     private bool _reverse, _sifirlandiMi, _tamamlandiMi;
     private string _projeId = "1";
-    private int _balance = 3;
-    private int _aktifThreshold = 1;
+    private int _balance = Constants.DefaultBalance;
+    private int _aktifThreshold = Constants.DefaultThreshold;
     private bool _showCellNumbers = true, _showGridLines = true;
     /// <summary>
     /// This holds the 1-based cell numbers sampled since the last load, save or clear.
@@ -114,7 +114,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
 
     private void LoadData()
     {
-        _projeId = AppSettings.GetString("varsayilanProje") ?? "1";
+        _projeId = AppSettings.DefaultProjeId;
         var db = new DatabaseHelperProjeler();
         _proje = db.GetProje(_projeId);
 
@@ -337,7 +337,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
 
     private void LoadPrefs()
     {
-        _aktifThreshold = AppSettings.GetInt("threshold", 1);
+        _aktifThreshold = AppSettings.Threshold;
         _balance = AppSettings.Balance;
         _varsayilanSinyal = AppSettings.GetInt("varsayilanSinyal", 0);
         _reverse = AppSettings.GetBool("reverse");
