@@ -28,7 +28,7 @@ public class ProtocolParser
     public void Feed(byte[] data, int offset, int count)
     {
         for (int i = offset; i < offset + count; i++)
-            _buffer.Append((char)(data[i] & 0xFF));
+            _buffer.Append((char)data[i]);
     }
 
     public void Feed(byte[] data) => Feed(data, 0, data.Length);

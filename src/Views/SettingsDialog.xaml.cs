@@ -27,7 +27,7 @@ public partial class SettingsDialog : Window
         _initializing = false;
     }
 
-       private void LoadLanguages()
+    private void LoadLanguages()
     {
         var currentLang = AppSettings.Language;
         var baseDir = AppContext.BaseDirectory;
@@ -52,7 +52,7 @@ public partial class SettingsDialog : Window
                 {
                     Source = bmp,
                     Width = 32, Height = 22,
-                    Stretch = System.Windows.Media.Stretch.UniformToFill,
+                    Stretch = Stretch.UniformToFill,
                     Margin = new Thickness(0, 0, 10, 0),
                     VerticalAlignment = VerticalAlignment.Center
                 };
@@ -87,7 +87,7 @@ public partial class SettingsDialog : Window
         cmbBaudRate.SelectedIndex = idx >= 0 ? idx : Array.IndexOf(Constants.BaudRates, Constants.DefaultBaudRate);
     }
 
-       private void LoadDeviceMode()
+    private void LoadDeviceMode()
     {
         var mode = AppSettings.DeviceMode;
         if (mode == "multi")
@@ -106,7 +106,7 @@ public partial class SettingsDialog : Window
         txtDeviceCount.Text = count.ToString();
     }
 
-    private void CmbLanguage_SelectionChanged(object sender,    System.Windows.Controls.SelectionChangedEventArgs e)
+    private void CmbLanguage_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // SelectedIndex is -1 when nothing is selected, which would throw when used as an array
         // index.
@@ -116,13 +116,13 @@ public partial class SettingsDialog : Window
         LocaleHelper.ApplyLocale(newLang);
     }
 
-    private void CmbBaudRate_SelectionChanged(object sender,    System.Windows.Controls.SelectionChangedEventArgs e)
+    private void CmbBaudRate_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_initializing || cmbBaudRate.SelectedIndex < 0) return;
         AppSettings.BaudRate = Constants.BaudRates[cmbBaudRate.SelectedIndex];
     }
 
-       private void DeviceMode_Changed(object sender, RoutedEventArgs e)
+    private void DeviceMode_Changed(object sender, RoutedEventArgs e)
     {
         if (_initializing) return;
         // IsChecked is a bool?, so null counts as single mode.

@@ -200,7 +200,6 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
         // throw.
         int maxVal = _data.SelectMany(r => r).DefaultIfEmpty(0).Max();
         int minVal = _data.SelectMany(r => r).DefaultIfEmpty(0).Min();
-        int zMax = maxVal;
 
         // The z scale is a quarter of the threshold; a threshold of 3 gives "0.75". The invariant
         // culture keeps the decimal point a dot, which the JavaScript literal needs.
@@ -212,7 +211,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
 
         // The arguments go to window.renderAll in this position order, so their order must match
         // the page's function.
-        string js = $"window.renderAll({MatrixToJson(_data)},{minVal},{zMax},'{_styles[_styleIndex]}','{_colorscales[_colorIndex]}',{reverseJs},{cellNumJs},{gridLinesJs},{scaleJs},{highlightsJs});";
+        string js = $"window.renderAll({MatrixToJson(_data)},{minVal},{maxVal},'{_styles[_styleIndex]}','{_colorscales[_colorIndex]}',{reverseJs},{cellNumJs},{gridLinesJs},{scaleJs},{highlightsJs});";
         await webView.CoreWebView2.ExecuteScriptAsync(js);
     }
 
@@ -476,8 +475,7 @@ public partial class TerminalView : UserControl, ISerialListener, IDisposable
         });
         _proje.AktifSira = 0; _proje.AktifAdim = 0;
         _highlightedCells.Clear();
-        var db2 = new DatabaseHelperProjeler();
-        db2.UpdateProje(_proje);
+        new DatabaseHelperProjeler().UpdateProje(_proje);
         _sifirlandiMi = false;
         LoadData();
         RenderChart();
