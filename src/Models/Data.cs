@@ -2,7 +2,6 @@ namespace PowerPulseWin.Models;
 
 /// <summary>
 /// Represents a single measured value of a project at a given step and position.
-/// (Android Data Java)
 /// </summary>
 public class Data
 {

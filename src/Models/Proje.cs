@@ -2,7 +2,6 @@ namespace PowerPulseWin.Models;
 
 /// <summary>
 /// Represents a measurement session: total steps, rows and the active cursor positions.
-/// (Android Proje Java)
 /// </summary>
 public class Proje
 {
